@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Web.Script.Serialization;
+
+namespace XReViewer
+{
+    // Ruft den Online-Validator fuer E-Rechnungen auf und
+    // liefert den vollstaendigen HTML-Report sowie die Status-Felder zurueck.
+    public static class OnlineValidator
+    {
+        /// <summary>
+        /// The field name "erechnung" and the multipart form below must match what this endpoint
+        /// expects, otherwise the request is rejected.
+        /// </summary>
+        private const string API_URL = "https://erechnungsvalidator.service-bw.de/api/validate";
+
+        static OnlineValidator()
+        {
+            // Forces TLS 1.2 once per process, since the .NET Framework 4.5 default may not
+            // negotiate with the service; failure to set it is ignored and the request is still
+            // attempted.
+            try { System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; } catch { }
+        }
+
+        // Synchroner Aufruf (blockiert bis zu 60 s) -- auf einem Hintergrund-Thread nutzen!
+        public static OnlineRunResult Validate(string cXmlFile)
+        {
+            OnlineRunResult o = new OnlineRunResult();
+            try
+            {
+                using (HttpClient lClient = new HttpClient())
+                {
+                    lClient.Timeout = TimeSpan.FromSeconds(60);
+
+                    // Eingabefeld heisst "erechnung".
+                    ByteArrayContent lFile = new ByteArrayContent(File.ReadAllBytes(cXmlFile));
+                    lFile.Headers.ContentType = new MediaTypeHeaderValue("application/xml");
+
+                    MultipartFormDataContent lForm = new MultipartFormDataContent();
+                    lForm.Add(lFile, "erechnung", Path.GetFileName(cXmlFile));
+
+                    // Blocking on .Result; calling this from the UI thread freezes the form for up
+                    // to the 60 s timeout.
+                    HttpResponseMessage lResp = lClient.PostAsync(API_URL, lForm).Result;
+
+                    // A non-success status returns early with Success still false and only the
+                    // status in ErrorMessage.
+                    if (!lResp.IsSuccessStatusCode)
+                    {
+                        o.ErrorMessage = "Der Online-Validator antwortete mit Status " + lResp.StatusCode + ".";
+                        return o;
+                    }
+
+                    string cBody = lResp.Content.ReadAsStringAsync().Result;
+
+                    JavaScriptSerializer lJs = new JavaScriptSerializer();
+                    // The default JSON length limit would reject the response because the report
+                    // carries the full rendered HTML.
+                    lJs.MaxJsonLength = int.MaxValue;   // Report enthaelt das gerenderte HTML
+
+                    // Missing "validation", "valid" or "acceptable" keys or wrong types throw and
+                    // end in the catch, so Success is reset to false.
+                    Dictionary<string, object> lRoot = (Dictionary<string, object>)lJs.DeserializeObject(cBody);
+                    Dictionary<string, object> lVal = (Dictionary<string, object>)lRoot["validation"];
+
+                    o.Success = true;
+                    o.Valid = (bool)lVal["valid"];
+                    o.Acceptable = (bool)lVal["acceptable"];
+                    o.ValidityExplanation = AsString(lVal, "validityExplanation");
+                    o.AcceptabilityExplanation = AsString(lVal, "acceptabilityExplanation");
+                    o.ReportHtml = AsString(lVal, "report");
+                }
+            }
+            catch (Exception ex)
+            {
+                // Timeouts, unreadable files and malformed JSON all arrive here; ErrorMessage only
+                // carries the exception text.
+                o.Success = false;
+                o.ErrorMessage = ex.Message;
+            }
+            return o;
+        }
+
+        private static string AsString(Dictionary<string, object> oDict, string cKey)
+        {
+            object lVal;
+            // Missing or null keys give an empty string, so callers never see null for
+            // explanations or the report.
+            return oDict.TryGetValue(cKey, out lVal) && lVal != null ? lVal.ToString() : "";
+        }
+    }
+}
