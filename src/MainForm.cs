@@ -345,8 +345,8 @@ namespace XReViewer
                 return;
             }
 
-            // Zoom is applied as a render resolution, while layout stays in points (72 per inch).
-            // At 100 % this gives 96 dpi; at 115 % it gives 110 dpi.
+            // Zoom is applied as a scale from points (72 per inch) to the zoom dpi, while layout
+            // stays in points. At 100 % this gives 96 dpi; at 115 % it gives 110 dpi.
             int nDpi = (int)(96.0 * (nZoomPercent / 100.0));
             // Points are converted to pixels at the zoom dpi. A 595-point width at 96 dpi gives
             // 793 px. Every page shares one size, so it is computed once for all of them.
@@ -358,9 +358,11 @@ namespace XReViewer
             for (int nPage = 0; nPage <= oBreaks.Count - 1; nPage++)
             {
                 Bitmap oBmp = new Bitmap(nWidthPx, nHeightPx);
-                oBmp.SetResolution(nDpi, nDpi);
+                // At 72 dpi one pixel is one point, and the transform scales points to the zoom
+                // dpi. Mono's libgdiplus places text wrongly on a bitmap with PageUnit = Point.
+                oBmp.SetResolution(72, 72);
                 Graphics oG = Graphics.FromImage(oBmp);
-                oG.PageUnit = GraphicsUnit.Point;
+                oG.ScaleTransform(nDpi / 72f, nDpi / 72f);
                 int nFrom = oBreaks[nPage];
                 int nTo;
                 // The last page has no following break, so its range runs to the end of oRows.
