@@ -13,7 +13,8 @@ namespace XReViewer
     {
         /// <summary>
         /// The field name "erechnung" and the multipart form below must match what this endpoint
-        /// expects, otherwise the request is rejected.
+        /// expects, otherwise the request is rejected. The environment variable
+        /// XREVIEWER_VALIDATOR_URL, when set, takes its place.
         /// </summary>
         private const string API_URL = "https://erechnungsvalidator.service-bw.de/api/validate";
 
@@ -44,7 +45,7 @@ namespace XReViewer
 
                     // Blocking on .Result; calling this from the UI thread freezes the form for up
                     // to the 60 s timeout.
-                    HttpResponseMessage lResp = lClient.PostAsync(API_URL, lForm).Result;
+                    HttpResponseMessage lResp = lClient.PostAsync(Environment.GetEnvironmentVariable("XREVIEWER_VALIDATOR_URL") ?? API_URL, lForm).Result;
 
                     // A non-success status returns early with Success still false and only the
                     // status in ErrorMessage.
