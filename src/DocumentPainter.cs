@@ -119,10 +119,10 @@ namespace XReViewer {
 
             if (oRow.Kind == RowKind.FieldRow) {
                 float nLabW = LabelWidth(oMetrics.ContentWidth);
-                // This width subtracts the padding on both sides of the value rectangle, matching
-                // the value rectangle that Draw and Measure use, so the lines wrapped here are the
-                // ones that get painted.
-                float nValW = oMetrics.ContentWidth - nLabW - ROW_PAD_H * 2f;
+                // This width subtracts the gap after the value cell and the padding on both sides
+                // of the value rectangle, matching the value rectangle that Draw and Measure use, so
+                // the lines wrapped here are the ones that get painted.
+                float nValW = oMetrics.ContentWidth - nLabW - ROW_PAD_H * 3f;
                 float nLineH = LineHeight(g, FontFieldValue());
                 // Vertical space available for value text in a single row: content height minus
                 // top and bottom padding, the row gap and a 6-point margin for rounding between
