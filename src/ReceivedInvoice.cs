@@ -460,6 +460,14 @@ namespace XReViewer
             return oClient;
         }
 
+        // Die Umgebungsvariable XREVIEWER_DOWNLOAD_URL ersetzt, wenn gesetzt, Schema und Host
+        // der abgefragten Adressen; Pfad und Abfrage bleiben.
+        private static string DownloadUrl(string cUrl)
+        {
+            string cBase = Environment.GetEnvironmentVariable("XREVIEWER_DOWNLOAD_URL");
+            return string.IsNullOrEmpty(cBase) ? cUrl : cBase.TrimEnd('/') + new Uri(cUrl).PathAndQuery;
+        }
+
         public static bool IsFullySetUp()
         {
             return !string.IsNullOrEmpty(FindCachedJava()) && !string.IsNullOrEmpty(FindCachedJar()) && !string.IsNullOrEmpty(FindCachedScenario());
@@ -528,7 +536,7 @@ namespace XReViewer
             string cRoot;
             string cTmp;
             WebClient oWeb = NewClient();
-            string cMetaJson = oWeb.DownloadString("https://api.adoptium.net/v3/assets/latest/17/hotspot?image_type=jre&os=windows&architecture=x64");
+            string cMetaJson = oWeb.DownloadString(DownloadUrl("https://api.adoptium.net/v3/assets/latest/17/hotspot?image_type=jre&os=windows&architecture=x64"));
 
             JavaScriptSerializer oSer = new JavaScriptSerializer();
             oSer.MaxJsonLength = int.MaxValue;
@@ -572,7 +580,7 @@ namespace XReViewer
             string cKositDir;
             WebClient oWeb = NewClient();
             string cApi = "https://api.github.com/repos/itplr-kosit/validator/releases/latest";
-            string cMetaJson = oWeb.DownloadString(cApi);
+            string cMetaJson = oWeb.DownloadString(DownloadUrl(cApi));
 
             JavaScriptSerializer oSer = new JavaScriptSerializer();
             oSer.MaxJsonLength = int.MaxValue;
@@ -622,7 +630,7 @@ namespace XReViewer
             string cCfgDir;
             WebClient oWeb = NewClient();
             string cApi = "https://api.github.com/repos/itplr-kosit/validator-configuration-xrechnung/releases/latest";
-            string cMetaJson = oWeb.DownloadString(cApi);
+            string cMetaJson = oWeb.DownloadString(DownloadUrl(cApi));
 
             JavaScriptSerializer oSer = new JavaScriptSerializer();
             oSer.MaxJsonLength = int.MaxValue;

@@ -1,67 +1,71 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace XReViewer.Tests
 {
     /// <summary>
-    /// Runs KositValidator against the stand-in in stubs/kosit, installed into a temporary config
-    /// folder (the place BaseDir() maps to under Mono).
+    /// Runs the first-time KoSIT setup against the download stand-in in stubs/kosit, with a
+    /// temporary config folder (the place BaseDir() maps to under Mono), and the validator it sets up.
     /// </summary>
     public class KositValidatorTests : IDisposable
     {
         private string cConfigHome;
         private string cOldConfigHome;
+        private Process oServer;
 
         public KositValidatorTests()
         {
             cOldConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
             cConfigHome = Path.Combine(Path.GetTempPath(), "xREViewer_Config_" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", cConfigHome);
+            ProcessStartInfo oStart = new ProcessStartInfo("python3", "\"" + Path.Combine(TestSupport.RepoDir(), "stubs", "kosit", "downloads.py") + "\" 0");
+            oStart.UseShellExecute = false;
+            oStart.RedirectStandardOutput = true;
+            oServer = Process.Start(oStart);
+            Environment.SetEnvironmentVariable("XREVIEWER_DOWNLOAD_URL", oServer.StandardOutput.ReadLine());
         }
 
         public void Dispose()
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", cOldConfigHome);
+            Environment.SetEnvironmentVariable("XREVIEWER_DOWNLOAD_URL", null);
+            oServer.Kill();
+            oServer.Dispose();
             if (Directory.Exists(cConfigHome))
             {
                 Directory.Delete(cConfigHome, true);
             }
         }
 
-        private static void InstallStandIn()
-        {
-            ProcessStartInfo oStart = new ProcessStartInfo("bash", "\"" + Path.Combine(TestSupport.RepoDir(), "stubs", "kosit", "install") + "\"");
-            oStart.UseShellExecute = false;
-            oStart.RedirectStandardOutput = true;
-            using (Process oProc = Process.Start(oStart))
-            {
-                oProc.StandardOutput.ReadToEnd();
-                oProc.WaitForExit();
-                Assert.Equal(0, oProc.ExitCode);
-            }
-        }
-
         [Fact]
-        public void InstalledValidatorChecksAndClearCacheRemovesIt()
+        public void SetupDownloadsTheValidatorThatChecksAndClearCacheRemovesIt()
         {
             Assert.False(KositValidator.IsFullySetUp());
-            InstallStandIn();
+            KositSetupForm oDlg = new KositSetupForm();
+            // Raises Shown as ShowDialog would; its handler starts the worker.
+            typeof(Form).GetMethod("OnShown", BindingFlags.Instance | BindingFlags.NonPublic, null, new Type[] { typeof(EventArgs) }, null).Invoke(oDlg, new object[] { EventArgs.Empty });
+            for (int nWait = 0; nWait < 600 && !oDlg.IsDone; nWait++)
+            {
+                Thread.Sleep(100);
+            }
+            TestSupport.Call(oDlg, "OnTick", oDlg, EventArgs.Empty);
+            Assert.True(oDlg.DialogResult == DialogResult.OK, oDlg.ErrorMessage);
+            Assert.StartsWith(KositValidator.BaseDir(), oDlg.JavaExePath);
+            Assert.StartsWith(KositValidator.BaseDir(), oDlg.JarPath);
+            Assert.StartsWith(KositValidator.BaseDir(), oDlg.ScenarioPath);
             Assert.True(KositValidator.IsFullySetUp());
-            string cJava = KositValidator.EnsureJava();
-            string cJar = KositValidator.EnsureJar();
-            string cScenario = KositValidator.EnsureScenario();
-            Assert.EndsWith("java.exe", cJava);
-            Assert.EndsWith("validator-stub-standalone.jar", cJar);
-            Assert.EndsWith("scenarios.xml", cScenario);
 
-            KositRunResult oGood = KositValidator.Validate(TestSupport.DataFile("ubl-invoice.xml"), cJava, cJar, cScenario);
+            KositRunResult oGood = KositValidator.Validate(TestSupport.DataFile("ubl-invoice.xml"), oDlg.JavaExePath, oDlg.JarPath, oDlg.ScenarioPath);
             Assert.True(oGood.IsValid, oGood.ErrorMessage + oGood.StdErr);
             Assert.EndsWith("ubl-invoice-report.html", oGood.ReportHtmlPath);
             Assert.Contains("<td>ubl-invoice.xml</td>", File.ReadAllText(oGood.ReportHtmlPath));
 
-            KositRunResult oBad = KositValidator.Validate(TestSupport.DataFile("broken-invoice.xml"), cJava, cJar, cScenario);
+            KositRunResult oBad = KositValidator.Validate(TestSupport.DataFile("broken-invoice.xml"), oDlg.JavaExePath, oDlg.JarPath, oDlg.ScenarioPath);
             Assert.True(oBad.Started);
             Assert.Equal(1, oBad.ExitCode);
             Assert.False(oBad.IsValid);
@@ -70,6 +74,16 @@ namespace XReViewer.Tests
             KositValidator.ClearCache();
             Assert.False(KositValidator.IsFullySetUp());
             Assert.False(Directory.Exists(Path.Combine(cConfigHome, "xREViewer")));
+        }
+
+        [Fact]
+        public void DownloadWithAnotherChecksumIsDeletedWithAMessage()
+        {
+            string cFile = TestSupport.TempFile("jre_download.zip", "nicht die erwarteten Bytes");
+            MethodInfo oVerify = typeof(KositValidator).GetMethod("VerifySha256", BindingFlags.Static | BindingFlags.NonPublic);
+            TargetInvocationException oEx = Assert.Throws<TargetInvocationException>(() => oVerify.Invoke(null, new object[] { cFile, "sha256:" + new string('0', 64) }));
+            Assert.Equal("Die Pr\u00fcfsumme der heruntergeladenen Datei jre_download.zip stimmt nicht.", oEx.InnerException.Message);
+            Assert.False(File.Exists(cFile));
         }
 
         [Fact]

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 
+// Mono's Windows Forms is not safe for windows built on several threads at once: one test at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace XReViewer.Tests
 {
     /// <summary>
