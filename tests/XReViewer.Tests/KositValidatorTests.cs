@@ -23,6 +23,11 @@ namespace XReViewer.Tests
             cOldConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
             cConfigHome = Path.Combine(Path.GetTempPath(), "xREViewer_Config_" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", cConfigHome);
+        }
+
+        // Starts the download stand-in on a free port and points the setup at it.
+        private void StartDownloadService()
+        {
             ProcessStartInfo oStart = new ProcessStartInfo("python3", "\"" + Path.Combine(TestSupport.RepoDir(), "stubs", "kosit", "downloads.py") + "\" 0");
             oStart.UseShellExecute = false;
             oStart.RedirectStandardOutput = true;
@@ -34,8 +39,11 @@ namespace XReViewer.Tests
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", cOldConfigHome);
             Environment.SetEnvironmentVariable("XREVIEWER_DOWNLOAD_URL", null);
-            oServer.Kill();
-            oServer.Dispose();
+            if (oServer != null)
+            {
+                oServer.Kill();
+                oServer.Dispose();
+            }
             if (Directory.Exists(cConfigHome))
             {
                 Directory.Delete(cConfigHome, true);
@@ -45,6 +53,7 @@ namespace XReViewer.Tests
         [Fact]
         public void SetupDownloadsTheValidatorThatChecksAndClearCacheRemovesIt()
         {
+            StartDownloadService();
             Assert.False(KositValidator.IsFullySetUp());
             KositSetupForm oDlg = new KositSetupForm();
             // Raises Shown as ShowDialog would; its handler starts the worker.
