@@ -387,6 +387,8 @@ namespace XReViewer {
                         break;
                     }
             }
+            oText.Dispose(); oMuted.Dispose(); oBrand.Dispose();
+            oFieldBack.Dispose(); oTableHead.Dispose(); oLinePen.Dispose();
         }
 
         // -------------------------------------------------------------------
@@ -420,6 +422,7 @@ namespace XReViewer {
                 nY + oMetrics.HeaderHeight - 6f,
                 oMetrics.PageWidth - oMetrics.MarginRight,
                 nY + oMetrics.HeaderHeight - 6f);
+            oBrand.Dispose(); oText.Dispose(); oMuted.Dispose(); oLinePen.Dispose(); oFmt.Dispose();
         }
 
         public static void DrawFooter(Graphics g, PageMetrics oMetrics, Invoice oInv, int nPageNo, int nPageCount) {
@@ -440,6 +443,7 @@ namespace XReViewer {
             oFmt.Alignment = StringAlignment.Far;
             g.DrawString(cRight, FontFooter(), oMuted,
                 new RectangleF(oMetrics.MarginLeft, nY + 8f, oMetrics.ContentWidth, 12f), oFmt);
+            oMuted.Dispose(); oLinePen.Dispose(); oFmt.Dispose();
         }
 
         // -------------------------------------------------------------------

@@ -249,20 +249,26 @@ namespace XReViewer
         {
             try
             {
-                oInvoice = InvoiceParser.ParseFile(cPath);
-                oRows = InvoiceLayoutBuilder.Build(oInvoice);
+                Invoice oNewInvoice = InvoiceParser.ParseFile(cPath);
+                List<Row> oNewRows = InvoiceLayoutBuilder.Build(oNewInvoice);
+                List<int> oNewBreaks;
                 // Rows are measured on a throw-away bitmap graphics set to points. This puts row
                 // expansion and pagination in the same unit as DrawPage, whatever device is used
                 // later.
-                Bitmap oMeasureBmp = new Bitmap(10, 10);
-                Graphics oMeasureG = Graphics.FromImage(oMeasureBmp);
-                oMeasureG.PageUnit = GraphicsUnit.Point;
-                // Rows are expanded before pagination, because breaks index into the expanded
-                // list. Paginating the unexpanded rows would put the breaks at wrong positions.
-                oRows = DocumentPainter.ExpandRows(oMeasureG, oRows, oMetrics);
-                oBreaks = DocumentPainter.Paginate(oMeasureG, oRows, oMetrics);
-                oMeasureG.Dispose();
-                oMeasureBmp.Dispose();
+                using (Bitmap oMeasureBmp = new Bitmap(10, 10))
+                using (Graphics oMeasureG = Graphics.FromImage(oMeasureBmp))
+                {
+                    oMeasureG.PageUnit = GraphicsUnit.Point;
+                    // Rows are expanded before pagination, because breaks index into the expanded
+                    // list. Paginating the unexpanded rows would put the breaks at wrong positions.
+                    oNewRows = DocumentPainter.ExpandRows(oMeasureG, oNewRows, oMetrics);
+                    oNewBreaks = DocumentPainter.Paginate(oMeasureG, oNewRows, oMetrics);
+                }
+                // The loaded invoice is replaced only once layout and pagination have succeeded,
+                // so a failure keeps the previous invoice, rows and breaks together.
+                oInvoice = oNewInvoice;
+                oRows = oNewRows;
+                oBreaks = oNewBreaks;
 
                 // Preview bitmaps depend on oRows and oBreaks, so they must be rebuilt after both
                 // are set.
@@ -408,13 +414,18 @@ namespace XReViewer
                 StringFormat oSf = new StringFormat();
                 oSf.Alignment = StringAlignment.Center;
                 oSf.LineAlignment = StringAlignment.Center;
-                oG.DrawString("Ziehen Sie eine XRechnung (XML, UBL oder CII) in dieses Fenster," + Environment.NewLine + "oder w" + Ux.AE_LO + "hlen Sie Datei > " + Ux.OE_UP + "ffnen...", new Font("Segoe UI", 12f), new SolidBrush(Color.Gray), new RectangleF(0, 0, oPreviewPanel.ClientSize.Width, oPreviewPanel.ClientSize.Height), oSf);
+                Font oHintFont = new Font("Segoe UI", 12f);
+                oG.DrawString("Ziehen Sie eine XRechnung (XML, UBL oder CII) in dieses Fenster," + Environment.NewLine + "oder w" + Ux.AE_LO + "hlen Sie Datei > " + Ux.OE_UP + "ffnen...", oHintFont, Brushes.Gray, new RectangleF(0, 0, oPreviewPanel.ClientSize.Width, oPreviewPanel.ClientSize.Height), oSf);
+                oHintFont.Dispose();
+                oSf.Dispose();
                 return;
             }
 
             // AutoScrollPosition.Y is zero or negative. Adding it shifts the pages up by the
             // amount the panel has been scrolled.
             int nY = 10 + oPreviewPanel.AutoScrollPosition.Y;
+            SolidBrush oShadow = new SolidBrush(Color.FromArgb(60, 0, 0, 0));
+            Pen oBorder = new Pen(Color.FromArgb(180, 180, 180));
             for (int nPage = 0; nPage <= oPageBitmaps.Count - 1; nPage++)
             {
                 Bitmap oBmp = oPageBitmaps[nPage];
@@ -425,12 +436,14 @@ namespace XReViewer
                 // advances for every page, so the offsets stay correct.
                 if (nY + oBmp.Height > 0 && nY < oPreviewPanel.ClientSize.Height)
                 {
-                    oG.FillRectangle(new SolidBrush(Color.FromArgb(60, 0, 0, 0)), nX + 4, nY + 4, oBmp.Width, oBmp.Height);
+                    oG.FillRectangle(oShadow, nX + 4, nY + 4, oBmp.Width, oBmp.Height);
                     oG.DrawImage(oBmp, nX, nY, oBmp.Width, oBmp.Height);
-                    oG.DrawRectangle(new Pen(Color.FromArgb(180, 180, 180)), nX, nY, oBmp.Width - 1, oBmp.Height - 1);
+                    oG.DrawRectangle(oBorder, nX, nY, oBmp.Width - 1, oBmp.Height - 1);
                 }
                 nY = nY + oBmp.Height + (int)(22);
             }
+            oShadow.Dispose();
+            oBorder.Dispose();
         }
 
         private void OnOpenClick(object sender, EventArgs e)
@@ -752,11 +765,13 @@ namespace XReViewer
             if (oDlg.ShowDialog(this) != DialogResult.OK)
             {
                 MessageBox.Show(this, "Einrichtung fehlgeschlagen:" + Environment.NewLine + oDlg.ErrorMessage, "xREViewer", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                oDlg.Dispose();
                 return false;
             }
             cJava = oDlg.JavaExePath;
             cJar = oDlg.JarPath;
             cScenario = oDlg.ScenarioPath;
+            oDlg.Dispose();
             return true;
         }
 
@@ -836,13 +851,13 @@ namespace XReViewer
             oDlg.UseEXDialog = true;
             oDlg.AllowSomePages = false;
             oDlg.AllowSelection = false;
+            // PDF export sets PrintToFile on this same document. It is cleared before the dialog,
+            // so a normal print writes to a file only when the user chooses it there.
+            oPrintDoc.PrinterSettings.PrintToFile = false;
             if (oDlg.ShowDialog(this) == DialogResult.OK)
             {
                 try
                 {
-                    // PDF export sets PrintToFile on this same document. It is cleared here so a
-                    // normal print does not write to a file.
-                    oPrintDoc.PrinterSettings.PrintToFile = false;
                     oPrintDoc.Print();
                 }
                 catch (Exception oEx)

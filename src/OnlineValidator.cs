@@ -77,10 +77,10 @@ namespace XReViewer
             }
             catch (Exception ex)
             {
-                // Timeouts, unreadable files and malformed JSON all arrive here; ErrorMessage only
-                // carries the exception text.
+                // Timeouts, unreadable files and malformed JSON all arrive here; ErrorMessage
+                // carries the text of the innermost exception, since .Result wraps the real cause.
                 o.Success = false;
-                o.ErrorMessage = ex.Message;
+                o.ErrorMessage = ex.GetBaseException().Message;
             }
             return o;
         }

@@ -698,16 +698,22 @@ namespace XReViewer
                 oStart.RedirectStandardOutput = true;
                 oStart.RedirectStandardError = true;
 
-                Process oProc = new Process();
-                oProc.StartInfo = oStart;
-                oProc.Start();
-                oProc.StandardInput.Close();
-                oResult.StdOut = oProc.StandardOutput.ReadToEnd();
-                oResult.StdErr = oProc.StandardError.ReadToEnd();
-                oProc.WaitForExit(120000);
+                using (Process oProc = new Process())
+                {
+                    oProc.StartInfo = oStart;
+                    oProc.Start();
+                    oProc.StandardInput.Close();
+                    // Beide Ausgaben werden gleichzeitig gelesen: so blockiert ein voller
+                    // stderr-Puffer nicht das Lesen von stdout, und das Zeitlimit greift.
+                    System.Threading.Tasks.Task<string> oOutTask = oProc.StandardOutput.ReadToEndAsync();
+                    System.Threading.Tasks.Task<string> oErrTask = oProc.StandardError.ReadToEndAsync();
+                    oProc.WaitForExit(120000);
 
-                oResult.Started = true;
-                oResult.ExitCode = oProc.ExitCode;
+                    oResult.Started = true;
+                    oResult.ExitCode = oProc.ExitCode;
+                    oResult.StdOut = oOutTask.Result;
+                    oResult.StdErr = oErrTask.Result;
+                }
 
                 string cReportPath = System.IO.Path.Combine(cOutDir, System.IO.Path.GetFileNameWithoutExtension(cDest) + "-report.html");
                 if (File.Exists(cReportPath))

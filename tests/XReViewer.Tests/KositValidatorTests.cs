@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -93,6 +94,21 @@ namespace XReViewer.Tests
             TargetInvocationException oEx = Assert.Throws<TargetInvocationException>(() => oVerify.Invoke(null, new object[] { cFile, "sha256:" + new string('0', 64) }));
             Assert.Equal("Die Pr\u00fcfsumme der heruntergeladenen Datei jre_download.zip stimmt nicht.", oEx.InnerException.Message);
             Assert.False(File.Exists(cFile));
+        }
+
+        [Fact]
+        public async Task ValidatorLoggingMuchToStderrIsReadToTheEnd()
+        {
+            // A Java runtime that logs more to stderr than a pipe holds before it writes its result.
+            string cJava = TestSupport.TempFile("java.exe", "#!/bin/sh\nhead -c 300000 /dev/zero | tr '\\0' W >&2\necho 'acceptable'\n");
+            Process.Start("chmod", "+x \"" + cJava + "\"").WaitForExit();
+            string cFile = TestSupport.DataFile("ubl-invoice.xml");
+            Task<KositRunResult> oRun = Task.Run(() => KositValidator.Validate(cFile, cJava, cFile, cFile));
+            Assert.True(oRun == await Task.WhenAny(oRun, Task.Delay(60000)), "Validate blockiert");
+            KositRunResult oRes = await oRun;
+            Assert.Equal(0, oRes.ExitCode);
+            Assert.Equal(300000, oRes.StdErr.Length);
+            Assert.Contains("acceptable", oRes.StdOut);
         }
 
         [Fact]
