@@ -394,9 +394,9 @@ namespace XReViewer
             for (int nPage = 0; nPage <= oPageBitmaps.Count - 1; nPage++)
             {
                 // This step must equal the per-page advance in OnPreviewPaint, which is the bitmap
-                // height plus 22. If the two differ, the scroll extent no longer matches where the
+                // height plus PAGE_GAP. If the two differ, the scroll extent no longer matches where the
                 // pages are drawn.
-                nTotalHeight = nTotalHeight + nHeightPx + (int)(22);
+                nTotalHeight = nTotalHeight + nHeightPx + (int)PAGE_GAP;
             }
             oPreviewPanel.AutoScrollMinSize = new Size(nMaxWidth, nTotalHeight);
             oZoomLabel.Text = nZoomPercent.ToString() + " %";
@@ -440,7 +440,7 @@ namespace XReViewer
                     oG.DrawImage(oBmp, nX, nY, oBmp.Width, oBmp.Height);
                     oG.DrawRectangle(oBorder, nX, nY, oBmp.Width - 1, oBmp.Height - 1);
                 }
-                nY = nY + oBmp.Height + (int)(22);
+                nY = nY + oBmp.Height + (int)PAGE_GAP;
             }
             oShadow.Dispose();
             oBorder.Dispose();
