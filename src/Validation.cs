@@ -37,7 +37,7 @@ namespace XReViewer
     /// </summary>
     public static class InvoiceValidator
     {
-        private const double TOLERANCE = 0.02;
+        private const decimal TOLERANCE = 0.02m;
 
         public static List<ValidationIssue> Validate(Invoice oInv)
         {
@@ -148,7 +148,7 @@ namespace XReViewer
             decimal dDeclaredLineSum;
             if (ParseAmount(oInv.LineTotalAmount, out dDeclaredLineSum))
             {
-                if (Math.Abs(dDeclaredLineSum - dLineSum) > (decimal)TOLERANCE)
+                if (Math.Abs(dDeclaredLineSum - dLineSum) > TOLERANCE)
                 {
                     oIssues.Add(new ValidationIssue(ValidationSeverity.Error, "BR-CO-10",
                         "Summe der Positionsnettobeträge stimmt nicht: angegeben " + Money(dDeclaredLineSum, oInv.Currency) + ", errechnet aus den Positionen " + Money(dLineSum, oInv.Currency) + "."));
@@ -164,7 +164,7 @@ namespace XReViewer
                 ParseAmount(oInv.AllowanceTotalAmount, out dAllow);
                 ParseAmount(oInv.ChargeTotalAmount, out dCharge);
                 decimal dExpected = dDeclaredLine - dAllow + dCharge;
-                if (Math.Abs(dDeclaredTaxEx - dExpected) > (decimal)TOLERANCE)
+                if (Math.Abs(dDeclaredTaxEx - dExpected) > TOLERANCE)
                 {
                     oIssues.Add(new ValidationIssue(ValidationSeverity.Error, "BR-CO-13",
                         "Gesamtbetrag netto (" + Money(dDeclaredTaxEx, oInv.Currency) + ") = Positionssumme - Nachässe + Zuschläge (" + Money(dExpected, oInv.Currency) + ") stimmt nicht überein."));
@@ -176,7 +176,7 @@ namespace XReViewer
             if (ParseAmount(oInv.TaxInclusiveAmount, out dIncl) && ParseAmount(oInv.TaxExclusiveAmount, out dTax) && ParseAmount(oInv.TaxAmount, out dTaxAmount))
             {
                 decimal dExpected = dTax + dTaxAmount;
-                if (Math.Abs(dIncl - dExpected) > (decimal)TOLERANCE)
+                if (Math.Abs(dIncl - dExpected) > TOLERANCE)
                 {
                     oIssues.Add(new ValidationIssue(ValidationSeverity.Error, "BR-CO-15",
                         "Gesamtbetrag brutto (" + Money(dIncl, oInv.Currency) + ") = netto + Umsatzsteuer (" + Money(dExpected, oInv.Currency) + ") stimmt nicht überein."));
@@ -192,7 +192,7 @@ namespace XReViewer
                 ParseAmount(oInv.PrepaidAmount, out dPrepaid);
                 ParseAmount(oInv.RoundingAmount, out dRounding);
                 decimal dExpected = dIncl - dPrepaid + dRounding;
-                if (Math.Abs(dPayable - dExpected) > (decimal)TOLERANCE)
+                if (Math.Abs(dPayable - dExpected) > TOLERANCE)
                 {
                     oIssues.Add(new ValidationIssue(ValidationSeverity.Error, "BR-CO-16",
                         "Fälliger Betrag (" + Money(dPayable, oInv.Currency) + ") = brutto - gezahlt + Rundung (" + Money(dExpected, oInv.Currency) + ") stimmt nicht überein."));
@@ -212,7 +212,7 @@ namespace XReViewer
             decimal dTaxTotal;
             if (oInv.TaxBreakdown.Count > 0 && ParseAmount(oInv.TaxAmount, out dTaxTotal))
             {
-                if (Math.Abs(dTaxTotal - dTaxSum) > (decimal)TOLERANCE)
+                if (Math.Abs(dTaxTotal - dTaxSum) > TOLERANCE)
                 {
                     oIssues.Add(new ValidationIssue(ValidationSeverity.Error, "BR-CO-14",
                         "Umsatzsteuer gesamt (" + Money(dTaxTotal, oInv.Currency) + ") stimmt nicht mit der Summe der Umsatzsteuer-Aufschlüsselung (" + Money(dTaxSum, oInv.Currency) + ") überein."));
@@ -232,7 +232,7 @@ namespace XReViewer
                     continue;
                 }
                 decimal dExpected = Math.Round(dBasis * dRate / 100m, 2);
-                if (Math.Abs(dRowTax - dExpected) > (decimal)TOLERANCE)
+                if (Math.Abs(dRowTax - dExpected) > TOLERANCE)
                 {
                     oIssues.Add(new ValidationIssue(ValidationSeverity.Error, "BR-CO-17",
                         "Umsatzsteuer " + oRow.CategoryCode + " " + CodeLists.FormatPercent(oRow.RatePercent) + ": angegeben " + Money(dRowTax, oInv.Currency) + ", errechnet " + Money(dExpected, oInv.Currency) + "."));
