@@ -29,68 +29,68 @@ namespace XReViewer
         // Synchroner Aufruf (blockiert bis zu 60 s) -- auf einem Hintergrund-Thread nutzen!
         public static OnlineRunResult Validate(string cXmlFile)
         {
-            OnlineRunResult o = new OnlineRunResult();
+            OnlineRunResult oResult = new OnlineRunResult();
             try
             {
-                using (HttpClient lClient = new HttpClient())
+                using (HttpClient oClient = new HttpClient())
                 {
-                    lClient.Timeout = TimeSpan.FromSeconds(60);
+                    oClient.Timeout = TimeSpan.FromSeconds(60);
 
                     // Eingabefeld heisst "erechnung".
-                    ByteArrayContent lFile = new ByteArrayContent(File.ReadAllBytes(cXmlFile));
-                    lFile.Headers.ContentType = new MediaTypeHeaderValue("application/xml");
+                    ByteArrayContent oFile = new ByteArrayContent(File.ReadAllBytes(cXmlFile));
+                    oFile.Headers.ContentType = new MediaTypeHeaderValue("application/xml");
 
-                    MultipartFormDataContent lForm = new MultipartFormDataContent();
-                    lForm.Add(lFile, "erechnung", Path.GetFileName(cXmlFile));
+                    MultipartFormDataContent oForm = new MultipartFormDataContent();
+                    oForm.Add(oFile, "erechnung", Path.GetFileName(cXmlFile));
 
                     // Blocking on .Result; calling this from the UI thread freezes the form for up
                     // to the 60 s timeout.
-                    HttpResponseMessage lResp = lClient.PostAsync(Environment.GetEnvironmentVariable("XREVIEWER_VALIDATOR_URL") ?? API_URL, lForm).Result;
+                    HttpResponseMessage oResp = oClient.PostAsync(Environment.GetEnvironmentVariable("XREVIEWER_VALIDATOR_URL") ?? API_URL, oForm).Result;
 
                     // A non-success status returns early with Success still false and only the
                     // status in ErrorMessage.
-                    if (!lResp.IsSuccessStatusCode)
+                    if (!oResp.IsSuccessStatusCode)
                     {
-                        o.ErrorMessage = "Der Online-Validator antwortete mit Status " + lResp.StatusCode + ".";
-                        return o;
+                        oResult.ErrorMessage = "Der Online-Validator antwortete mit Status " + oResp.StatusCode + ".";
+                        return oResult;
                     }
 
-                    string cBody = lResp.Content.ReadAsStringAsync().Result;
+                    string cBody = oResp.Content.ReadAsStringAsync().Result;
 
-                    JavaScriptSerializer lJs = new JavaScriptSerializer();
+                    JavaScriptSerializer oSer = new JavaScriptSerializer();
                     // The default JSON length limit would reject the response because the report
                     // carries the full rendered HTML.
-                    lJs.MaxJsonLength = int.MaxValue;   // Report enthaelt das gerenderte HTML
+                    oSer.MaxJsonLength = int.MaxValue;   // Report enthaelt das gerenderte HTML
 
                     // Missing "validation", "valid" or "acceptable" keys or wrong types throw and
                     // end in the catch, so Success is reset to false.
-                    Dictionary<string, object> lRoot = (Dictionary<string, object>)lJs.DeserializeObject(cBody);
-                    Dictionary<string, object> lVal = (Dictionary<string, object>)lRoot["validation"];
+                    Dictionary<string, object> oRoot = (Dictionary<string, object>)oSer.DeserializeObject(cBody);
+                    Dictionary<string, object> oValidation = (Dictionary<string, object>)oRoot["validation"];
 
-                    o.Success = true;
-                    o.Valid = (bool)lVal["valid"];
-                    o.Acceptable = (bool)lVal["acceptable"];
-                    o.ValidityExplanation = AsString(lVal, "validityExplanation");
-                    o.AcceptabilityExplanation = AsString(lVal, "acceptabilityExplanation");
-                    o.ReportHtml = AsString(lVal, "report");
+                    oResult.Success = true;
+                    oResult.Valid = (bool)oValidation["valid"];
+                    oResult.Acceptable = (bool)oValidation["acceptable"];
+                    oResult.ValidityExplanation = AsString(oValidation, "validityExplanation");
+                    oResult.AcceptabilityExplanation = AsString(oValidation, "acceptabilityExplanation");
+                    oResult.ReportHtml = AsString(oValidation, "report");
                 }
             }
             catch (Exception ex)
             {
                 // Timeouts, unreadable files and malformed JSON all arrive here; ErrorMessage
                 // carries the text of the innermost exception, since .Result wraps the real cause.
-                o.Success = false;
-                o.ErrorMessage = ex.GetBaseException().Message;
+                oResult.Success = false;
+                oResult.ErrorMessage = ex.GetBaseException().Message;
             }
-            return o;
+            return oResult;
         }
 
         private static string AsString(Dictionary<string, object> oDict, string cKey)
         {
-            object lVal;
+            object oValue;
             // Missing or null keys give an empty string, so callers never see null for
             // explanations or the report.
-            return oDict.TryGetValue(cKey, out lVal) && lVal != null ? lVal.ToString() : "";
+            return oDict.TryGetValue(cKey, out oValue) && oValue != null ? oValue.ToString() : "";
         }
     }
 }
