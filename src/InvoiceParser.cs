@@ -306,17 +306,17 @@ namespace XReViewer
 			// Only direct cac:AllowanceCharge children are read, so the header call does not pick
 			// up line or price allowances.
 			XmlNodeList oNodes = oNode.SelectNodes("cac:AllowanceCharge", oNsm);
-			foreach (XmlNode oConv in oNodes)
+			foreach (XmlNode oAc in oNodes)
 			{
 				AllowanceChargeItem oItem = new AllowanceChargeItem();
 				// Only the literal "true", in any case, marks a charge; "1", "" or anything else
 				// counts as an allowance.
-				oItem.IsCharge = Text(oConv, "cbc:ChargeIndicator", oNsm).Trim().ToLowerInvariant() == "true";
-				oItem.ReasonCode = Text(oConv, "cbc:AllowanceChargeReasonCode", oNsm);
-				oItem.Reason = Text(oConv, "cbc:AllowanceChargeReason", oNsm);
-				oItem.Percent = Text(oConv, "cbc:MultiplierFactorNumeric", oNsm);
-				oItem.BaseAmount = Text(oConv, "cbc:BaseAmount", oNsm);
-				oItem.Amount = Text(oConv, "cbc:Amount", oNsm);
+				oItem.IsCharge = Text(oAc, "cbc:ChargeIndicator", oNsm).Trim().ToLowerInvariant() == "true";
+				oItem.ReasonCode = Text(oAc, "cbc:AllowanceChargeReasonCode", oNsm);
+				oItem.Reason = Text(oAc, "cbc:AllowanceChargeReason", oNsm);
+				oItem.Percent = Text(oAc, "cbc:MultiplierFactorNumeric", oNsm);
+				oItem.BaseAmount = Text(oAc, "cbc:BaseAmount", oNsm);
+				oItem.Amount = Text(oAc, "cbc:Amount", oNsm);
 				oList.Add(oItem);
 			}
 			return oList;
@@ -359,17 +359,17 @@ namespace XReViewer
 			// All notes are joined with line breaks; the result is "" when there are none.
 			oInv.Note = string.Join(Environment.NewLine, oNotes.ToArray());
 
-			XmlNode oTrans = oRoot.SelectSingleNode("rsm:SupplyChainTradeTransaction/ram:ApplicableHeaderTradeAgreement", oNsm);
+			XmlNode oAgreement = oRoot.SelectSingleNode("rsm:SupplyChainTradeTransaction/ram:ApplicableHeaderTradeAgreement", oNsm);
 			XmlNode oDeliveryNode = oRoot.SelectSingleNode("rsm:SupplyChainTradeTransaction/ram:ApplicableHeaderTradeDelivery", oNsm);
 			XmlNode oSettlement = oRoot.SelectSingleNode("rsm:SupplyChainTradeTransaction/ram:ApplicableHeaderTradeSettlement", oNsm);
 
 			// Seller, buyer and buyer reference are set only when the agreement block exists.
-			if (oTrans != null)
+			if (oAgreement != null)
 			{
-				oInv.BuyerReference = Text(oTrans, "ram:BuyerReference", oNsm);
-				oInv.Seller = ParseCiiParty(oTrans.SelectSingleNode("ram:SellerTradeParty", oNsm), oNsm);
-				oInv.Buyer = ParseCiiParty(oTrans.SelectSingleNode("ram:BuyerTradeParty", oNsm), oNsm);
-				oInv.Buyer.CustomerId = Text(oTrans, "ram:BuyerTradeParty/ram:ID", oNsm);
+				oInv.BuyerReference = Text(oAgreement, "ram:BuyerReference", oNsm);
+				oInv.Seller = ParseCiiParty(oAgreement.SelectSingleNode("ram:SellerTradeParty", oNsm), oNsm);
+				oInv.Buyer = ParseCiiParty(oAgreement.SelectSingleNode("ram:BuyerTradeParty", oNsm), oNsm);
+				oInv.Buyer.CustomerId = Text(oAgreement, "ram:BuyerTradeParty/ram:ID", oNsm);
 			}
 			if (oDeliveryNode != null)
 			{
@@ -499,15 +499,15 @@ namespace XReViewer
 			{
 				return oList;
 			}
-			foreach (XmlNode oConv in oNodes)
+			foreach (XmlNode oAc in oNodes)
 			{
 				AllowanceChargeItem oItem = new AllowanceChargeItem();
-				oItem.IsCharge = Text(oConv, "ram:ChargeIndicator/udt:Indicator", oNsm).Trim().ToLowerInvariant() == "true";
-				oItem.ReasonCode = Text(oConv, "ram:ReasonCode", oNsm);
-				oItem.Reason = Text(oConv, "ram:Reason", oNsm);
-				oItem.Percent = Text(oConv, "ram:CalculationPercent", oNsm);
-				oItem.BaseAmount = Text(oConv, "ram:BasisAmount", oNsm);
-				oItem.Amount = Text(oConv, "ram:ActualAmount", oNsm);
+				oItem.IsCharge = Text(oAc, "ram:ChargeIndicator/udt:Indicator", oNsm).Trim().ToLowerInvariant() == "true";
+				oItem.ReasonCode = Text(oAc, "ram:ReasonCode", oNsm);
+				oItem.Reason = Text(oAc, "ram:Reason", oNsm);
+				oItem.Percent = Text(oAc, "ram:CalculationPercent", oNsm);
+				oItem.BaseAmount = Text(oAc, "ram:BasisAmount", oNsm);
+				oItem.Amount = Text(oAc, "ram:ActualAmount", oNsm);
 				oList.Add(oItem);
 			}
 			return oList;
