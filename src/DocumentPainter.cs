@@ -170,23 +170,23 @@ namespace XReViewer {
                 float nAvail = oMetrics.ContentHeight - 8f;
                 int nMaxLines = (int)(nAvail / nNoteLineH);
                 if (nMaxLines < 1) { nMaxLines = 1; }
-                List<string> aWrapped2 = WrapLines(g, oRow.Caption, FontNote(), oMetrics.ContentWidth);
-                if (aWrapped2.Count <= nMaxLines) {
+                List<string> aWrapped = WrapLines(g, oRow.Caption, FontNote(), oMetrics.ContentWidth);
+                if (aWrapped.Count <= nMaxLines) {
                     aRows.Add(oRow);
                     return aRows;
                 }
-                int nPos2 = 0;
-                while (nPos2 < aWrapped2.Count) {
-                    int nTake2 = Math.Min(nMaxLines, aWrapped2.Count - nPos2);
-                    List<string> aChunk2 = new List<string>();
-                    for (int i = nPos2; i <= nPos2 + nTake2 - 1; i++) {
-                        aChunk2.Add(aWrapped2[i]);
+                int nPos = 0;
+                while (nPos < aWrapped.Count) {
+                    int nTake = Math.Min(nMaxLines, aWrapped.Count - nPos);
+                    List<string> aChunk = new List<string>();
+                    for (int i = nPos; i <= nPos + nTake - 1; i++) {
+                        aChunk.Add(aWrapped[i]);
                     }
-                    Row oNew2 = new Row();
-                    oNew2.Kind = RowKind.NoteText;
-                    oNew2.Caption = string.Join(Environment.NewLine, aChunk2.ToArray());
-                    aRows.Add(oNew2);
-                    nPos2 += nTake2;
+                    Row oNew = new Row();
+                    oNew.Kind = RowKind.NoteText;
+                    oNew.Caption = string.Join(Environment.NewLine, aChunk.ToArray());
+                    aRows.Add(oNew);
+                    nPos += nTake;
                 }
                 return aRows;
             }
@@ -371,15 +371,12 @@ namespace XReViewer {
                                 g.DrawLine(oLinePen, nCol, nY, nCol, nY + nHeight);
                             }
                             Font oFont;
-                            SolidBrush oBrush;
                             if (oRow.Kind == RowKind.TableHeader) {
                                 oFont = FontTableHeader();
-                                oBrush = oText;
                             } else {
                                 oFont = FontTableCell();
-                                oBrush = oText;
                             }
-                            g.DrawString(oRow.Cells[i], oFont, oBrush,
+                            g.DrawString(oRow.Cells[i], oFont, oText,
                                 new RectangleF(nCol + ROW_PAD_H, nY + ROW_PAD_V,
                                     aCols[i] - ROW_PAD_H * 2f, nHeight - ROW_PAD_V * 2f));
                             nCol = nCol + aCols[i];
