@@ -21,7 +21,6 @@ public static class Functions {
         // Several arguments are joined with spaces, as when an unquoted path containing spaces was
         // split by the shell.
         if ( File.Exists( aArgs[0] ) ) { return aArgs[0]; }
-        string cJoined = string.Join( " ", aArgs );
-        return cJoined;
+        return string.Join( " ", aArgs );
     }
 }
