@@ -515,10 +515,10 @@ namespace XReViewer
             // The shell then opens the file with the program associated with its extension.
             try
             {
-                System.Diagnostics.ProcessStartInfo oPsi2 = new System.Diagnostics.ProcessStartInfo();
-                oPsi2.FileName = cFile;
-                oPsi2.UseShellExecute = true;
-                System.Diagnostics.Process.Start(oPsi2);
+                System.Diagnostics.ProcessStartInfo oPsi = new System.Diagnostics.ProcessStartInfo();
+                oPsi.FileName = cFile;
+                oPsi.UseShellExecute = true;
+                System.Diagnostics.Process.Start(oPsi);
                 return true;
             }
             catch
@@ -821,22 +821,22 @@ namespace XReViewer
 
         private void OnFormDragDrop(object sender, DragEventArgs e)
         {
-            string[] oFiles = (string[])e.Data.GetData(DataFormats.FileDrop);
-            if (oFiles == null || oFiles.Length == 0)
+            string[] aFiles = (string[])e.Data.GetData(DataFormats.FileDrop);
+            if (aFiles == null || aFiles.Length == 0)
             {
                 return;
             }
-            string cFirst = oFiles[0];
+            string cFile = aFiles[0];
             // The last dropped file ending in .xml, compared case-insensitively, wins. If none
             // match, the first dropped file is tried.
-            foreach (string oF in oFiles)
+            foreach (string cName in aFiles)
             {
-                if (oF.ToUpperInvariant().EndsWith(".XML"))
+                if (cName.ToUpperInvariant().EndsWith(".XML"))
                 {
-                    cFirst = oF;
+                    cFile = cName;
                 }
             }
-            LoadFile(cFirst);
+            LoadFile(cFile);
         }
 
         private void OnPrintClick(object sender, EventArgs e)
