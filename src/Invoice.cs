@@ -162,7 +162,7 @@ namespace XReViewer {
         public string ProcessId { get; set; }
         public string SpecificationId { get; set; }
         public string BuyerReference { get; set; }
-        public string OrderReferenceNote { get; set; }
+        public string OrderReference { get; set; }
         public string OrderId { get; set; }
         public string Note { get; set; }
 
@@ -210,7 +210,7 @@ namespace XReViewer {
             SourceFileName = ""; InvoiceNumber = ""; IssueDate = "";
             DueDate = ""; DeliveryDate = ""; TypeCode = ""; TypeCodeText = "";
             Currency = ""; CurrencyText = ""; ProcessId = ""; SpecificationId = "";
-            BuyerReference = ""; OrderReferenceNote = ""; OrderId = ""; Note = "";
+            BuyerReference = ""; OrderReference = ""; OrderId = ""; Note = "";
             Seller = new PartyInfo(); Buyer = new PartyInfo(); ShipTo = new PartyInfo();
             HasShipTo = false;
             PaymentMeansCode = ""; PaymentMeansText = ""; PaymentId = "";

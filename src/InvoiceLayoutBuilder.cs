@@ -94,7 +94,7 @@ namespace XReViewer
             AddField(oRows, "Fälligkeitsdatum", oInv.DueDate);
             AddField(oRows, "Lieferdatum", oInv.DeliveryDate);
             AddField(oRows, "Auftragsnummer", oInv.OrderId);
-            AddField(oRows, "Bestellreferenz", oInv.OrderReferenceNote);
+            AddField(oRows, "Bestellreferenz", oInv.OrderReference);
             AddField(oRows, "Käuferreferenz", oInv.BuyerReference);
 
             // ---------------------------------------------------------------

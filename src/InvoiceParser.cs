@@ -150,7 +150,7 @@ namespace XReViewer
 			oInv.Currency = Text(oRoot, "cbc:DocumentCurrencyCode", oNsm);
 			oInv.CurrencyText = CodeLists.CurrencyText(oInv.Currency);
 			oInv.BuyerReference = Text(oRoot, "cbc:BuyerReference", oNsm);
-			oInv.OrderReferenceNote = Text(oRoot, "cac:OrderReference/cbc:ID", oNsm);
+			oInv.OrderReference = Text(oRoot, "cac:OrderReference/cbc:ID", oNsm);
 			oInv.OrderId = Text(oRoot, "cac:OrderReference/cbc:SalesOrderID", oNsm);
 
 			// Parteien
